@@ -426,7 +426,7 @@ namespace NetworkDriveReconnector
 
                 while (rtnFunc == 0 || maximum > 0)
                 {
-                    int menum = buffer.ToInt32();
+                    long menum = buffer.ToInt64();
                     for (int i = 0; i < maximum; i++)
                     {
                         NetResource nr = (NetResource)Marshal.PtrToStructure(
