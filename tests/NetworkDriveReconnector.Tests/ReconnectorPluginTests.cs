@@ -27,6 +27,7 @@ namespace NetworkDriveReconnector.Tests
         {
             Directory.CreateDirectory(Path.Combine(root, "shares", "nas", "x"));
             Directory.CreateDirectory(Path.Combine(root, "shares", "nas", "y"));
+            Directory.CreateDirectory(Path.GetDirectoryName(LogFile));
             Environment.SetEnvironmentVariable("WNET_ROOT", root);
             GUIGraphicsContext.Skin = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "skin");
             GUIWindowManager.Add(new GUIDialogOK());
