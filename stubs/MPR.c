@@ -8,7 +8,6 @@
 #define RESOURCETYPE_DISK 1
 #define RESOURCEDISPLAYTYPE_SHARE 3
 #define RESOURCEUSAGE_CONNECTABLE 1
-#define ERROR_MORE_DATA 234
 #define ERROR_NO_MORE_ITEMS 259
 
 typedef struct {
@@ -69,7 +68,7 @@ unsigned int WNetEnumResource(ENUMERATION *e, int *lpcCount, void *lpBuffer, int
         text += strlen(text) + 1;
     }
     *lpcCount = n;
-    return n ? 0 : e->next < e->count ? ERROR_MORE_DATA : ERROR_NO_MORE_ITEMS;
+    return n ? 0 : ERROR_NO_MORE_ITEMS;
 }
 
 unsigned int WNetCloseEnum(ENUMERATION *hEnum)

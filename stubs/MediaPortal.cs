@@ -20,7 +20,6 @@ namespace MediaPortal.GUI.Library
         bool GetHome(out string strButtonText, out string strButtonImage, out string strButtonImageFocus, out string strPictureImage);
     }
 
-    [AttributeUsage(AttributeTargets.Field)]
     public class SkinControlAttribute : Attribute
     {
         public readonly int ID;
@@ -109,7 +108,6 @@ namespace MediaPortal.GUI.Library
             {
                 return false;
             }
-            controls.Clear();
             foreach (XmlNode node in skin.SelectNodes("/window/controls/control"))
             {
                 GUIControl control = node["type"].InnerText == "listcontrol" ? new GUIListControl() : (GUIControl)new GUIButtonControl();
