@@ -1,14 +1,17 @@
 /* Stand-in for Windows' MPR.dll, the network provider: enumerates the remembered disk
-   connections kept in $WNET_ROOT/remembered, one "Z: \\server\share" a line. */
+   connections kept in $WNET_ROOT/remembered, one "Z: \\server\share" a line. The network is
+   down while $WNET_ROOT/shares is missing. */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <unistd.h>
 
 #define RESOURCE_REMEMBERED 3
 #define RESOURCETYPE_DISK 1
 #define RESOURCEDISPLAYTYPE_SHARE 3
 #define RESOURCEUSAGE_CONNECTABLE 1
 #define ERROR_NO_MORE_ITEMS 259
+#define ERROR_NO_NETWORK 1222
 
 typedef struct {
     unsigned int dwScope, dwType, dwDisplayType, dwUsage;
@@ -25,10 +28,14 @@ static const char provider[] = "Microsoft Windows Network";
 unsigned int WNetOpenEnum(unsigned int dwScope, unsigned int dwType, unsigned int dwUsage,
                           void *lpNetResource, ENUMERATION **lphEnum)
 {
-    ENUMERATION *e = calloc(1, sizeof(ENUMERATION));
+    ENUMERATION *e;
     const char *root = getenv("WNET_ROOT");
     char path[4096];
     FILE *f;
+    snprintf(path, sizeof path, "%s/shares", root ? root : ".");
+    if (access(path, F_OK) != 0)
+        return ERROR_NO_NETWORK;
+    e = calloc(1, sizeof(ENUMERATION));
     snprintf(path, sizeof path, "%s/remembered", root ? root : ".");
     if (dwScope == RESOURCE_REMEMBERED && dwType == RESOURCETYPE_DISK && (f = fopen(path, "r"))) {
         while (e->count < 26 && fscanf(f, "%7s %511[^\n]", e->local[e->count], e->remote[e->count]) == 2)

@@ -57,6 +57,11 @@ namespace MediaPortal.GUI.Library
         {
             Items.Add(item);
         }
+
+        public void Clear()
+        {
+            Items.Clear();
+        }
     }
 
     public class Action

@@ -129,7 +129,7 @@ namespace NDR_Log
 
                         if (logFileInfo.Length > (_maxLogSizeMb * 1000 * 1000))
                         {
-                            result = false;
+                            CreateBlankFile(aLogFileName);
                         }
                     }
                     catch (Exception)

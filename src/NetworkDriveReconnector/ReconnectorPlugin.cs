@@ -246,6 +246,7 @@ namespace NetworkDriveReconnector
             Dictionary<String, NetResource> wnetres = WNetResource();
             Dictionary<String, NetResource> unmappedDrives = new Dictionary<string, NetResource>();
             String[] mappedDrives = this._netDrive.MappedDrives;
+            if (wnetres == null) return;
 
             foreach (String foo in mappedDrives)
             {
@@ -285,11 +286,14 @@ namespace NetworkDriveReconnector
 
                     try
                     {
-                        _netDrive.LocalDrive = foo.Key;
-                        _netDrive.Persistent = true;
-                        _netDrive.SaveCredentials = true;
-                        _netDrive.ShareName = (string)foo.Value.lpRemoteName.ToString();
-                        _netDrive.MapDrive();
+                        lock (_netDrive)
+                        {
+                            _netDrive.LocalDrive = foo.Key;
+                            _netDrive.Persistent = true;
+                            _netDrive.SaveCredentials = true;
+                            _netDrive.ShareName = (string)foo.Value.lpRemoteName.ToString();
+                            _netDrive.MapDrive();
+                        }
                         Logdebug("O.K.", LogType.Debug);
                     }
                     catch (Exception e)
@@ -306,6 +310,7 @@ namespace NetworkDriveReconnector
             Dictionary<String, NetResource> wnetres = WNetResource();
             String[] mappedDrives = this._netDrive.MappedDrives;
             Dictionary<String, bool> driveStatus = new Dictionary<string, bool>();
+            if (wnetres == null) return driveStatus;
             foreach (KeyValuePair<String, NetResource> foo in wnetres)
             {
                 if (!mappedDrives.Contains(foo.Key + @"\"))
@@ -332,6 +337,8 @@ namespace NetworkDriveReconnector
 
         public void drawDriveStatus()
         {
+            GUI_lstDriveLetter.Clear();
+            GUI_lstDriveStatus.Clear();
             foreach (KeyValuePair<String, bool> foo in getDriveStatus())
             {
                 GUI_lstDriveLetter.Add(new GUIListItem(foo.Key));
@@ -450,7 +457,7 @@ namespace NetworkDriveReconnector
             }
             catch (Exception)
             {
-
+                return null;
             }
 
             return dic;

@@ -90,9 +90,11 @@ namespace NetworkDriveReconnector.Tests
         public void RecheckReconnectsUntilNoneIsLeftThenTurnsTheTimerOff()
         {
             System.Timers.Timer timer;
+            Directory.Move(Path.Combine(root, "shares"), Path.Combine(root, "down"));
             Network("XY", "X");
             plugin.starterthread();
-            Network("XY", "X");
+            Assert.False(plugin.stopRecheck);
+            Directory.Move(Path.Combine(root, "down"), Path.Combine(root, "shares"));
             plugin.OnTimedEvent(null, null);
             Assert.Equal("XY", Connected());
             Assert.False(plugin.stopRecheck);
@@ -127,6 +129,9 @@ namespace NetworkDriveReconnector.Tests
             OpenWindow("XZ", "X");
             GUIWindowManager.SendClick(4);
             Assert.Contains("[Show Status]" + Environment.NewLine + "X: - connected\r\nZ: - disconnected\r\n", screen.ToString());
+            Directory.Delete(Path.Combine(root, "shares"), true);
+            GUIWindowManager.SendClick(4);
+            Assert.EndsWith("[Show Status]" + Environment.NewLine + Environment.NewLine, screen.ToString());
         }
 
         [Fact]
