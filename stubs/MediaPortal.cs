@@ -151,9 +151,7 @@ namespace MediaPortal.GUI.Library
 
         public static GUIWindow GetWindow(int windowId)
         {
-            GUIWindow window;
-            windows.TryGetValue(windowId, out window);
-            return window;
+            return windows[windowId];
         }
 
         /// <summary>
