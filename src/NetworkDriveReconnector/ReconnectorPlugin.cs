@@ -248,9 +248,9 @@ namespace NetworkDriveReconnector
             String[] mappedDrives = this._netDrive.MappedDrives;
             if (wnetres == null) return;
 
-            foreach (String foo in mappedDrives)
+            foreach (String mappedDrive in mappedDrives)
             {
-                Logdebug("Mapped: " + foo, LogType.Debug);
+                Logdebug("Mapped: " + mappedDrive, LogType.Debug);
             }
 
             foreach (KeyValuePair<String, NetResource> res in wnetres)
@@ -278,20 +278,20 @@ namespace NetworkDriveReconnector
             else
             {
                 Logdebug("-------------Unmapped Drives--------------", LogType.Debug);
-                foreach (KeyValuePair<String, NetResource> foo in unmappedDrives)
+                foreach (KeyValuePair<String, NetResource> unmappedDrive in unmappedDrives)
                 {
-                    Logdebug(foo.Key, LogType.Debug);
-                    Logdebug(foo.Value.lpRemoteName.ToString(), LogType.Debug);
-                    Logdebug("Map: " + foo.Key, LogType.Debug);
+                    Logdebug(unmappedDrive.Key, LogType.Debug);
+                    Logdebug(unmappedDrive.Value.lpRemoteName.ToString(), LogType.Debug);
+                    Logdebug("Map: " + unmappedDrive.Key, LogType.Debug);
 
                     try
                     {
                         lock (_netDrive)
                         {
-                            _netDrive.LocalDrive = foo.Key;
+                            _netDrive.LocalDrive = unmappedDrive.Key;
                             _netDrive.Persistent = true;
                             _netDrive.SaveCredentials = true;
-                            _netDrive.ShareName = (string)foo.Value.lpRemoteName.ToString();
+                            _netDrive.ShareName = (string)unmappedDrive.Value.lpRemoteName.ToString();
                             _netDrive.MapDrive();
                         }
                         Logdebug("O.K.", LogType.Debug);
@@ -311,15 +311,15 @@ namespace NetworkDriveReconnector
             String[] mappedDrives = this._netDrive.MappedDrives;
             Dictionary<String, bool> driveStatus = new Dictionary<string, bool>();
             if (wnetres == null) return driveStatus;
-            foreach (KeyValuePair<String, NetResource> foo in wnetres)
+            foreach (KeyValuePair<String, NetResource> drive in wnetres)
             {
-                if (!mappedDrives.Contains(foo.Key + @"\"))
+                if (!mappedDrives.Contains(drive.Key + @"\"))
                 {
-                    driveStatus.Add(foo.Key, false);
+                    driveStatus.Add(drive.Key, false);
                 }
                 else
                 {
-                    driveStatus.Add(foo.Key, true);
+                    driveStatus.Add(drive.Key, true);
                 }
             }
             return driveStatus;
@@ -339,10 +339,10 @@ namespace NetworkDriveReconnector
         {
             GUI_lstDriveLetter.Clear();
             GUI_lstDriveStatus.Clear();
-            foreach (KeyValuePair<String, bool> foo in getDriveStatus())
+            foreach (KeyValuePair<String, bool> drive in getDriveStatus())
             {
-                GUI_lstDriveLetter.Add(new GUIListItem(foo.Key));
-                GUI_lstDriveStatus.Add(new GUIListItem(foo.Value ? "connected" : "disconnected"));
+                GUI_lstDriveLetter.Add(new GUIListItem(drive.Key));
+                GUI_lstDriveStatus.Add(new GUIListItem(drive.Value ? "connected" : "disconnected"));
             }
 
         }
@@ -373,9 +373,9 @@ namespace NetworkDriveReconnector
             pDlg.SetHeading("Show Status");
             String strLine = String.Empty;
 
-            foreach (KeyValuePair<String, bool> foo in getDriveStatus())
+            foreach (KeyValuePair<String, bool> drive in getDriveStatus())
             {
-                strLine = strLine + foo.Key + " - " + (foo.Value ? "connected" : "disconnected") + "\r\n";
+                strLine = strLine + drive.Key + " - " + (drive.Value ? "connected" : "disconnected") + "\r\n";
             }
 
             pDlg.SetText(strLine);
