@@ -291,7 +291,7 @@ namespace NetworkDriveReconnector
                             _netDrive.LocalDrive = unmappedDrive.Key;
                             _netDrive.Persistent = true;
                             _netDrive.SaveCredentials = true;
-                            _netDrive.ShareName = (string)unmappedDrive.Value.lpRemoteName.ToString();
+                            _netDrive.ShareName = unmappedDrive.Value.lpRemoteName.ToString();
                             _netDrive.MapDrive();
                         }
                         Logdebug("O.K.", LogType.Debug);
